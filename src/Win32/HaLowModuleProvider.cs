@@ -1,5 +1,6 @@
 using Brimeto.Zenlelix.IO.Internal;
 using Brimeto.Zenlelix.IO.Win32.HaLowInternal;
+using HaLowModuleDevice = Brimeto.Zenlelix.IO.Win32.HaLowInternal.HaLowModuleDevice;
 
 namespace Brimeto.Zenlelix.IO.Win32
 {

@@ -4,6 +4,8 @@ using System.Threading;
 using System.Timers;
 using Brimeto.Zenlelix.IO.Internal;
 using Brimeto.Zenlelix.IO.Win32.HaLowInternal;
+using HaLowDevice = Brimeto.Zenlelix.IO.Win32.HaLowInternal.HaLowDevice;
+using HaLowModuleDevice = Brimeto.Zenlelix.IO.Win32.HaLowInternal.HaLowModuleDevice;
 
 namespace Brimeto.Zenlelix.IO.Win32
 {
