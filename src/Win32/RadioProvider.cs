@@ -65,9 +65,9 @@ namespace Brimeto.Zenlelix.IO.Win32
                 {
                     foreach (var subKeyName in ftdiBusSubKeys)
                     {
-                        if (subKeyName.StartsWith("VID_0403+PID_6001") || 
-                            subKeyName.StartsWith("VID_099E+PID_0310+") ||
-                            subKeyName.StartsWith("VID_099E+PID_0701+"))
+                        if (subKeyName.StartsWith("VID_0403+PID_6001", StringComparison.OrdinalIgnoreCase) || 
+                            subKeyName.StartsWith("VID_099E+PID_0310+", StringComparison.OrdinalIgnoreCase) ||
+                            subKeyName.StartsWith("VID_099E+PID_0701+", StringComparison.OrdinalIgnoreCase))
                         {
                             var subKey = ftdiBus?.OpenSubKey(subKeyName);
                             if (subKey == null) continue;
