@@ -252,10 +252,9 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                     case SecurityLevel.Open:
                         return Encryption.None;
                     case SecurityLevel.Wpa:
+                    case SecurityLevel.Wpa2:
                     case SecurityLevel.Wpa3:
                         return Encryption.AES;
-                    case SecurityLevel.Wpa2:
-                        return Encryption.WEP;
                     default:
                         return Encryption.Unknown;
                 }
