@@ -148,10 +148,10 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                 // 2.4 Ghz lower channels
                 return (((chCenterFrequency - 2400000) / 1000 - 12) / 5) + 1;
             }
-            if (chCenterFrequency > 2480000 && chCenterFrequency < 250000)
+            if (chCenterFrequency > 2480000 && chCenterFrequency < 2500000)
             {
                 // 2.4 Ghz upper channels
-                return (((chCenterFrequency - 2400000) / 10000 - 14) / 5) + 0;
+                return (((chCenterFrequency - 2400000) / 1000 - 14) / 5) + 0;
             }
             return 0;
         }
