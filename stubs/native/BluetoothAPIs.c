@@ -1,6 +1,7 @@
 /* Stand-in for the Windows Bluetooth API (BluetoothAPIs.dll), built as libBluetoothAPIs.so.
  * The devices in range are read from the text file named by ZENLELIX_BLUETOOTH, one per line:
  * the address as 12 hex digits, a space, then the name. Without that file no device is found. */
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -29,7 +30,7 @@ static int next_device(FILE *file, DEVICE_INFO *info)
     while (fgets(line, sizeof line, file)) {
         if (sscanf(line, "%12llx %247[^\r\n]", &address, name) != 2)
             continue;
-        memset(&info->Address, 0, sizeof *info - sizeof info->dwSize);
+        memset(&info->Address, 0, sizeof *info - offsetof(DEVICE_INFO, Address));
         info->Address = address;
         for (size_t i = 0; name[i]; i++)
             info->szName[i] = (unsigned char)name[i];
