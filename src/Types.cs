@@ -22,8 +22,7 @@ namespace Brimeto.Zenlelix.IO
         WEP,
         TKIP,
         AES,
-        Unknown,
-        SECURITY_NONE = None
+        Unknown
     }
 
     /// <summary>
@@ -68,16 +67,14 @@ namespace Brimeto.Zenlelix.IO
         public string MacAddress;
     }
 
-    public class HaLowConnectionStatus
+    /// <summary>
+    /// A device's connection state, with the details of its link where the device read them.
+    /// </summary>
+    public abstract class LinkStatus
     {
-        public HaLowConnectionStatus(ConnectionState state)
+        protected LinkStatus(ConnectionState state, IPAddress ipAddress, int channel, uint signalQuality, long bitsPerSecond)
         {
             ConnectionState = state;
-        }
-
-        public HaLowConnectionStatus(ConnectionState state, IPAddress ipAddress, int channel, uint signalQuality, long bitsPerSecond)
-            : this(state)
-        {
             IPAddress = ipAddress;
             Channel = channel;
             SignalQuality = signalQuality;
@@ -91,26 +88,27 @@ namespace Brimeto.Zenlelix.IO
         public long BitsPerSecond { get; }
     }
 
-    public class WifiConnectionStatus
+    public class HaLowConnectionStatus : LinkStatus
     {
-        public WifiConnectionStatus(ConnectionState state)
+        public HaLowConnectionStatus(ConnectionState state) : base(state, null, 0, 0, 0)
         {
-            ConnectionState = state;
         }
 
-        public WifiConnectionStatus(ConnectionState state, IPAddress ipAddress, uint channel, uint signalQuality, long bitsPerSecond)
-            : this(state)
+        public HaLowConnectionStatus(ConnectionState state, IPAddress ipAddress, int channel, uint signalQuality, long bitsPerSecond)
+            : base(state, ipAddress, channel, signalQuality, bitsPerSecond)
         {
-            IPAddress = ipAddress;
-            Channel = channel;
-            SignalQuality = signalQuality;
-            BitsPerSecond = bitsPerSecond;
+        }
+    }
+
+    public class WifiConnectionStatus : LinkStatus
+    {
+        public WifiConnectionStatus(ConnectionState state) : base(state, null, 0, 0, 0)
+        {
         }
 
-        public ConnectionState ConnectionState { get; }
-        public IPAddress IPAddress { get; }
-        public uint Channel { get; }
-        public uint SignalQuality { get; }
-        public long BitsPerSecond { get; }
+        public WifiConnectionStatus(ConnectionState state, IPAddress ipAddress, int channel, uint signalQuality, long bitsPerSecond)
+            : base(state, ipAddress, channel, signalQuality, bitsPerSecond)
+        {
+        }
     }
 }

@@ -100,7 +100,7 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             {
                 // A key is asked for on every secured connect, even when a password is already
                 // stored. This lets a wrong stored password be replaced.
-                if (_ap.Encryption != Encryption.SECURITY_NONE)
+                if (_ap.Encryption != Encryption.None)
                 {
                     // We want to request a key regardless of if the password has been set
                     // in the case that the password is wrong.
