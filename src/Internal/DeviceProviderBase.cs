@@ -5,7 +5,7 @@ namespace Brimeto.Zenlelix.IO.Internal
 {
     /// <summary>
     /// Keeps every device a discovery reports, so that the caller can get it back from the info it
-    /// was handed. A new discovery starts with an empty list.
+    /// was handed.
     /// </summary>
     internal abstract class DeviceProviderBase : IDeviceProvider
     {
@@ -19,10 +19,6 @@ namespace Brimeto.Zenlelix.IO.Internal
 
         public void DiscoverDevices()
         {
-            lock (_devices)
-            {
-                _devices.Clear();
-            }
             DiscoverInternal();
         }
 
