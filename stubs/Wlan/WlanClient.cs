@@ -72,7 +72,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             /// <summary>
             /// The channel of the connected network, 0 when not connected.
             /// </summary>
-            public uint Channel => _connectedSsid == null ? 0 : ReadNetworks().Where(n => n.Key[1] == _connectedSsid).Select(n => uint.Parse(n.Key[6])).FirstOrDefault();
+            public int Channel => _connectedSsid == null ? 0 : ReadNetworks().Where(n => n.Key[1] == _connectedSsid).Select(n => int.Parse(n.Key[6])).FirstOrDefault();
 
             private List<KeyValuePair<string[], List<string[]>>> ReadNetworks()
             {

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Brimeto.HaLowSupport.Types;
 using Brimeto.Zenlelix.IO.Win32;
+using Brimeto.Zenlelix.IO.Win32.HaLowInternal;
 using Xunit;
 using AccessPoint = Brimeto.Zenlelix.IO.Win32.HaLowInternal.AccessPoint;
 
@@ -60,6 +62,7 @@ namespace Brimeto.Zenlelix.IO.Tests
             Assert.Throws<TimeoutException>(() => device.Connect(null, () => "not-the-key"));
 
             Assert.Equal(ConnectionState.WrongPassword, device.ConnectionStatus.ConnectionState);
+            Assert.Equal("", typeof(HaLowDevice).GetField("password", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device));
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Brimeto.Zenlelix.IO.Tests
             }
             File.WriteAllLines(Stub("wlan"), new[]
             {
-                "interface wlan0 - Test Wireless Adapter",
+                "interface wlan0 zx0 Test Wireless Adapter",
                 "network HomeNet 80 Infrastructure RSNA_PSK CCMP 6 home-secret",
                 "bss 0a1b2c3d4e5f 2437000 75",
                 "bss 0a1b2c3d4e60 2484000 40",

@@ -39,7 +39,8 @@ namespace Brimeto.Zenlelix.IO.Tests
 
             network.Connect(null, () => "home-secret");
             Assert.Equal(ConnectionState.Connected, network.ConnectionStatus.ConnectionState);
-            Assert.Equal(6u, network.ConnectionStatus.Channel);
+            Assert.Equal(6, network.ConnectionStatus.Channel);
+            Assert.NotNull(network.ConnectionStatus.IPAddress);
 
             network.Disconnect();
             WaitFor(network, ConnectionState.Idle);

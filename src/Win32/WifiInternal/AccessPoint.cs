@@ -123,7 +123,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             ? HaLowInternal.AccessPoint.GetIpV4(Interface.NetworkInterface?.GetIPProperties()?.UnicastAddresses)
             : null;
 
-        public uint ConnectedChannel => IsConnectedOrLinkedDown ? Interface.Channel : 0;
+        public int ConnectedChannel => IsConnectedOrLinkedDown ? Interface.Channel : 0;
 
         public long BitsPerSecond => _perSecondCounter.GetLongPerSecond();
 
