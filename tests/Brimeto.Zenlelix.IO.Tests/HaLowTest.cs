@@ -37,14 +37,20 @@ namespace Brimeto.Zenlelix.IO.Tests
             Assert.Equal("EM130", Module().Name);
         }
 
-        [Fact]
-        public void ConnectsWithTheDefaultPasswordAndDisconnects()
+        /// <summary>
+        /// With no key callback the default password is used; Office comes after another access
+        /// point in the module's list.
+        /// </summary>
+        [Theory]
+        [InlineData("BRIMETO-SX12-307123456", null, 46)]
+        [InlineData("Office", "office-key", 47)]
+        public void ConnectsAndDisconnects(string name, string key, int channel)
         {
-            var device = AccessPoint("BRIMETO-SX12-307123456");
+            var device = AccessPoint(name);
 
-            device.Connect(null, null);
+            device.Connect(null, key == null ? (Func<string>)null : () => key);
             Assert.Equal(ConnectionState.Connected, device.ConnectionStatus.ConnectionState);
-            Assert.Equal(46, device.ConnectionStatus.Channel);
+            Assert.Equal(channel, device.ConnectionStatus.Channel);
 
             device.Disconnect();
             for (var i = 0; i < 100 && device.ConnectionStatus.ConnectionState != ConnectionState.Disconnected; i++)
@@ -66,12 +72,32 @@ namespace Brimeto.Zenlelix.IO.Tests
         }
 
         [Fact]
+        public void ConnectToAnAccessPointMissingFromTheListFreesTheModule()
+        {
+            // The module sees Hidden, but the list leaves out its channel 0.
+            Assert.True(SpinWait.SpinUntil(() => HaLow.Instance.Connect("Hidden", SecurityLevel.Wpa2, "not-the-key") == HaLowResponse.Started, 5000));
+
+            Assert.True(SpinWait.SpinUntil(() => HaLow.Instance.Info() == HaLowResponse.Completed, 5000));
+        }
+
+        [Fact]
         public void ModuleReportsSerialRegionAndChannelAssessment()
         {
             var module = Module();
             Assert.Equal("EM130-000123", module.SerialNumber);
 
-            module.SetRegulatoryDomain(RegulatoryDomain.NewZealand);
+            // Sent while a scan holds the module, the command waits for the scan to end.
+            Thread command = null;
+            void WhileScanning(object sender, HaLow.HaLowStatusEventArgs e)
+            {
+                command = new Thread(() => module.SetRegulatoryDomain(RegulatoryDomain.NewZealand));
+                command.Start();
+                Thread.Sleep(500);
+            }
+            HaLow.Instance.ConnectionStatusChanged += WhileScanning;
+            Assert.True(SpinWait.SpinUntil(() => HaLow.Instance.Scan() == HaLowResponse.Completed, 5000));
+            HaLow.Instance.ConnectionStatusChanged -= WhileScanning;
+            command.Join();
             Discover(new HaLowProvider());
             Assert.Equal("NewZeland", module.Region);
 

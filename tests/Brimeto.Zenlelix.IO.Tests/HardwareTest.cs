@@ -45,6 +45,7 @@ namespace Brimeto.Zenlelix.IO.Tests
                 "power 20",
                 "ap BRIMETO-SX12-307123456 0c:bf:74:00:00:01 46 -60 Wpa2 <DEFAULT_DEVICE_PASSWORD>",
                 "ap Office 0c:bf:74:00:00:02 47 -75 Wpa2 office-key",
+                "ap Hidden 0c:bf:74:00:00:03 0 -70 Wpa2 hidden-key",
                 "cca 1 1 0.25 902500 2",
                 "cca 3 2 0.10 903500 1"
             });

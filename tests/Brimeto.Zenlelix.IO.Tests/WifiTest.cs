@@ -42,8 +42,11 @@ namespace Brimeto.Zenlelix.IO.Tests
             Assert.Equal(6, network.ConnectionStatus.Channel);
             Assert.NotNull(network.ConnectionStatus.IPAddress);
 
+            var disconnected = new ManualResetEvent(false);
+            WiFi.Instance.ConnectionStatusChanged += (sender, e) => { if (e.NewStatus == WiFi.WifiStatus.Disconnected) disconnected.Set(); };
             network.Disconnect();
             WaitFor(network, ConnectionState.Idle);
+            Assert.True(disconnected.WaitOne(5000));
         }
 
         [Fact]

@@ -407,17 +407,17 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             // Only sends a disconnect from Connected or PossibleLinkDown. In every other state
             // this does nothing.
             if (IsConnectedOrLinkedDown)
-                _haLowConnection.Disconnect(_ssid);
+                HaLowConnection.RetryWhileBusy(() => _haLowConnection.Disconnect(_ssid));
         }
 
         public void Reset()
         {
-            _haLowConnection.Reset();
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection.Reset());
         }
 
         public void SetTxPower(uint power)
         {
-            _haLowConnection.SetTxPower(power);
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection.SetTxPower(power));
         }
 
         private Country RegulatoryDomainToCountry(RegulatoryDomain domain)
@@ -440,12 +440,12 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         public void SetRegulatoryDomain(RegulatoryDomain domain)
         {
-            _haLowConnection.SetCountry(RegulatoryDomainToCountry(domain));
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection.SetCountry(RegulatoryDomainToCountry(domain)));
         }
 
         public void ClearChannelAssessment()
         {
-            _haLowConnection.ClearChannelAssessment();
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection.ClearChannelAssessment());
         }
 
         #endregion //Connection Methods

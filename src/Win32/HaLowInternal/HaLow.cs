@@ -160,12 +160,11 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                 else
                 {
                     connectionState = HaLowStatus.Disconnected;
-                    // While _Connect is polling, Disconnected reports are ignored. Returning here
-                    // also skips every later access point and the Set call on
-                    // _connectionInfoAvailable.
+                    // While _Connect is polling, Disconnected reports are ignored; the later
+                    // access points are still updated.
                     if (_connecting)
                     {
-                        return;
+                        continue;
                     }
 
                 }
@@ -647,11 +646,10 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                 while(endMinute.CompareTo(DateTime.Now) > 0)
                 {
                     UpdateConnectionStatus();
-                    // Find returns null if the SSID is not in _accessPoints, and the next line
-                    // then throws on the worker thread. If that happens, _connecting and Busy stay
-                    // set.
+                    // Find returns null if the SSID is not in _accessPoints; then there is no
+                    // state to wait for.
                     var ap = _accessPoints.Find(x => x.SSID == ssid);
-                    if(ap.CurrentState == ConnectionState.Connected || ap.CurrentState == ConnectionState.WrongPassword)
+                    if(ap == null || ap.CurrentState == ConnectionState.Connected || ap.CurrentState == ConnectionState.WrongPassword)
                     {
                         break;
                     }

@@ -42,5 +42,16 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         public abstract string SerialNumber { get; }
         public abstract string Region { get; }
         public abstract System.Collections.Generic.List<ChannelAssessment> ClearChannelAssessmentResult { get; }
+
+        /// <summary>
+        /// Sends a command again while the module answers Busy.
+        /// </summary>
+        internal static void RetryWhileBusy(System.Func<HaLowResponse?> command)
+        {
+            while (command() == HaLowResponse.Busy)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
     }
 }

@@ -33,12 +33,12 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         public override void Reset()
         {
-            _haLowConnection?.Reset();
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection?.Reset());
         }
 
         public override void SetTransmitPower(uint power)
         {
-            _haLowConnection?.SetTxPower(power);
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection?.SetTxPower(power));
         }
 
         /// <summary>
@@ -63,14 +63,14 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         public override void SetRegulatoryDomain(RegulatoryDomain domain)
         {
-            _haLowConnection?.SetCountry(RegulatoryDomainToCountry(domain));
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection?.SetCountry(RegulatoryDomainToCountry(domain)));
         }
 
         public override void ClearChannelAssessment()
         {
             // Unlike the other commands, this one has no null check, so a null connection throws
             // here.
-            _haLowConnection.ClearChannelAssessment();
+            HaLowConnection.RetryWhileBusy(() => _haLowConnection.ClearChannelAssessment());
         }
 
         public override List<ChannelAssessment> ClearChannelAssessmentResult

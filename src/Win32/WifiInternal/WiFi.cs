@@ -46,7 +46,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                     break;
                 case Wlan.WlanNotificationCodeAcm.Disconnected:
                 case Wlan.WlanNotificationCodeAcm.ConnectionComplete:
-                    OnConnectionStatusChanged(ef == Wlan.WlanNotificationCodeAcm.ConnectionComplete ? WifiStatus.Connected : WifiStatus.Disconnecting);
+                    OnConnectionStatusChanged(ef == Wlan.WlanNotificationCodeAcm.ConnectionComplete ? WifiStatus.Connected : WifiStatus.Disconnected);
                     break;
             }
         }
