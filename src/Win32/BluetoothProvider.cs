@@ -47,8 +47,10 @@ namespace Brimeto.Zenlelix.IO.Win32
                             LinkType.BluetoothPaired);
                         devices.Add(dev);
                     }
+                    subKey.Close();
                 }
             }
+            rkDevices.Close();
             return devices;
         }
 
@@ -93,7 +95,8 @@ namespace Brimeto.Zenlelix.IO.Win32
             // Pulls the 12-character address between '&' and '_' out of the PNP device ID;
             // stripping those two characters leaves the bare address used as the dictionary key.
             var getAllBtRegex = new Regex("&\\w{12}_");
-            foreach (var result in searcher.Get())
+            var results = searcher.Get();
+            foreach (var result in results)
             {
                 var o = (ManagementObject) result;
                 var devId = o.GetPropertyValue("PNPDeviceID").ToString();
@@ -109,6 +112,8 @@ namespace Brimeto.Zenlelix.IO.Win32
                     btPorts.Add(addr, port);
                 }
             }
+            results.Dispose();
+            searcher.Dispose();
 
             // Only devices with at least one matching serial port are reported; paired devices
             // without a port are dropped.

@@ -71,7 +71,10 @@ namespace Brimeto.Zenlelix.IO.Win32
                         {
                             var subKey = ftdiBus?.OpenSubKey(subKeyName);
                             if (subKey == null) continue;
-                            var device = CreateDevice(subKey.OpenSubKey("0000"), "FriendlyName", "");
+                            var instance = subKey.OpenSubKey("0000");
+                            var device = CreateDevice(instance, "FriendlyName", "");
+                            instance?.Close();
+                            subKey.Close();
                             if (device != null)
                             {
                                 if (uartPorts.Contains(device.Port))
@@ -82,6 +85,8 @@ namespace Brimeto.Zenlelix.IO.Win32
                         }
                     }
                 }
+                ftdiBus?.Close();
+                rkDevices.Close();
             }
             // wasActivated stays false when not on the platform, so this call also runs there; it
             // only returns false.
@@ -105,6 +110,7 @@ namespace Brimeto.Zenlelix.IO.Win32
                 var key = local.OpenSubKey(regPathUsb);
                 var radioPorts = DiscoverAllFriendlyNamesSubKey(key, "FriendlyName", "USB to UART Bridge: Enhanced COM Port");
                 devices.AddRange(radioPorts);
+                key.Close();
             }
 
             return devices;
@@ -120,6 +126,7 @@ namespace Brimeto.Zenlelix.IO.Win32
             var key = Registry.CurrentUser?.OpenSubKey(@"SOFTWARE\Brimeto\RadioLinkLayerSettings");
             if (key?.GetValue("T10PortName") is string str)
             {
+                key.Close();
                 var position = str.LastIndexOf("COM", StringComparison.Ordinal);
                 if (position == -1)
                 {
@@ -134,6 +141,7 @@ namespace Brimeto.Zenlelix.IO.Win32
                 var port = Convert.ToInt32(str.Substring(position, end - position));
                 return new RadioDevice("USB-Radio", port);
             }
+            key?.Close();
             return null;
         }
         /// <summary>
@@ -203,6 +211,7 @@ namespace Brimeto.Zenlelix.IO.Win32
                     {
                         yield return n;
                     }
+                    subKey.Close();
                 }
             }
         }

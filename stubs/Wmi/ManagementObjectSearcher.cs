@@ -39,7 +39,21 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>
+    /// Holds no handle here, so disposing it releases nothing.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects)
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Select = new Regex(@"^\s*select\s+(?<properties>.+?)\s+from\s+(?<class>\w+)(\s+where\s+(?<where>.*?))?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -53,7 +67,16 @@ namespace System.Management
             _query = query;
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
+        {
+            return new ManagementObjectCollection(Find());
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private IEnumerable<ManagementObject> Find()
         {
             var select = Select.Match(_query.QueryString);
             if (!select.Success)
