@@ -106,7 +106,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             {
                 return ReadNetworks().Select(n => new Wlan.WlanAvailableNetwork
                 {
-                    dot11Ssid = new Wlan.Dot11Ssid { SSID = Encoding.ASCII.GetBytes(n.Key[1]), SSIDLength = (uint)n.Key[1].Length },
+                    dot11Ssid = new Wlan.Dot11Ssid { SSID = Encoding.UTF8.GetBytes(n.Key[1]), SSIDLength = (uint)Encoding.UTF8.GetByteCount(n.Key[1]) },
                     wlanSignalQuality = uint.Parse(n.Key[2]),
                     dot11BssType = (Wlan.Dot11BssType)Enum.Parse(typeof(Wlan.Dot11BssType), n.Key[3]),
                     dot11DefaultAuthAlgorithm = (Wlan.Dot11AuthAlgorithm)Enum.Parse(typeof(Wlan.Dot11AuthAlgorithm), n.Key[4]),
@@ -117,7 +117,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
 
             public Wlan.WlanBssEntry[] GetNetworkBssList(Wlan.Dot11Ssid ssid)
             {
-                var name = Encoding.ASCII.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
+                var name = Encoding.UTF8.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
                 return ReadNetworks().Where(n => n.Key[1] == name).SelectMany(n => n.Value).Select(bss => new Wlan.WlanBssEntry
                 {
                     dot11Bssid = Enumerable.Range(0, bss[1].Length / 2).Select(i => Convert.ToByte(bss[1].Substring(2 * i, 2), 16)).ToArray(),

@@ -24,8 +24,8 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         /// Connect clears these two flags and then polls them. The Connected and Disconnected
         /// branches of OnConnectionStatusChanged set them, possibly from a worker thread.
         /// </summary>
-        private bool _connectFailed;
-        private bool _connectSucceeded;
+        private volatile bool _connectFailed;
+        private volatile bool _connectSucceeded;
         private HaLow.HaLowStatus _currentState;
 
         private int _channel;

@@ -96,6 +96,7 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void HaLow_CcaInfoFound(ICollection<CcaInfo> arg1, SXResponse arg2)
         {
+            _LastCommandResult = arg2;
             // Any failure clears _lastCCA, so ClearChannelAssessmentResult then returns an empty
             // list.
             if (arg2 == SXResponse.SXSuccess)
@@ -248,10 +249,10 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         /// </summary>
         public List<AccessPoint> UpdateAccessPoints()
         {
-            if (Scan() != HaLowResponse.Completed)
+            if (Scan() != HaLowResponse.Completed || _ScanData == null)
             {
-                // A Busy scan returns an empty list, which is indistinguishable from finding
-                // nothing.
+                // A Busy scan, or one that has brought no list yet, returns an empty list, which
+                // is indistinguishable from finding nothing.
                 return new List<AccessPoint>();
             }
             var newNetworkList = new List<AccessPoint>();

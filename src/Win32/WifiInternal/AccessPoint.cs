@@ -30,7 +30,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
 
         public Wlan.WlanAvailableNetwork Network { get; }
 
-        public string ConnectionName => Encoding.ASCII.GetString(Network.dot11Ssid.SSID, 0, (int)Network.dot11Ssid.SSIDLength);
+        public string ConnectionName => Encoding.UTF8.GetString(Network.dot11Ssid.SSID, 0, (int)Network.dot11Ssid.SSIDLength);
 
         public event EventHandler<WiFi.WifiStatusEventArgs> ConnectionStatusChanged;
 

@@ -8,9 +8,9 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
     {
         internal static string Generate(Wlan.WlanAvailableNetwork network, string password)
         {
-            // The SSID bytes are decoded as ASCII up to SSIDLength only, so unused bytes in the
+            // The SSID bytes are decoded as UTF-8 up to SSIDLength only, so unused bytes in the
             // fixed SSID buffer never reach the profile name.
-            return GenerateProfile(Encoding.ASCII.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength), password,
+            return GenerateProfile(Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength), password,
                 network.dot11DefaultCipherAlgorithm, network.dot11DefaultAuthAlgorithm, (network.dot11BssType == Wlan.Dot11BssType.Independent));
         }
 

@@ -159,7 +159,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             foreach (Wlan.WlanAvailableNetwork ap in wlanAvailableNetworks)
             {
                 var network = ap;
-                string name = Encoding.ASCII.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength);
+                string name = Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength);
                 // Networks with an empty SSID are skipped. Only the first entry for each SSID is
                 // kept, so one SSID reported under several profiles appears once.
                 bool wait = !string.IsNullOrEmpty(name);
@@ -191,7 +191,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
         // Retrieves a string representation for the given SSID.
         private static string GetStringForSSID(Wlan.Dot11Ssid ssid)
         {
-            return Encoding.ASCII.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
+            return Encoding.UTF8.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
         }
 
 
@@ -213,12 +213,12 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                 {
                     // An access point whose name is absent from the current network list is marked
                     // OutOfRange and left in the list.
-                    if (networks.All(network => Encoding.ASCII.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) != accessPoint.ConnectionName))
+                    if (networks.All(network => Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) != accessPoint.ConnectionName))
                     {
                         accessPoint.WifiState = WifiStatus.OutOfRange;
                         continue;
                     }
-                    var match = networks.Find(network => Encoding.ASCII.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) == accessPoint.ConnectionName);
+                    var match = networks.Find(network => Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) == accessPoint.ConnectionName);
                     // Matched networks are removed so that only previously unknown SSIDs remain
                     // for the loop below.
                     networks.Remove(match);
