@@ -646,7 +646,16 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                 // or WrongPassword.
                 while(endMinute.CompareTo(DateTime.Now) > 0)
                 {
-                    UpdateConnectionStatus();
+                    try
+                    {
+                        UpdateConnectionStatus();
+                    }
+                    catch (Exception)
+                    {
+                        // An error reply, such as a lost adapter, ends the wait. Thrown on this
+                        // worker thread it would end the process.
+                        break;
+                    }
                     // Find returns null if the SSID is not in _accessPoints; then there is no
                     // state to wait for.
                     var ap = _accessPoints.Find(x => x.SSID == ssid);
