@@ -101,10 +101,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             // list.
             if (arg2 == SXResponse.SXSuccess)
             {
-                foreach (var cca in arg1)
-                {
-                    
-                }
                 _lastCCA = arg1;
             }
             else
@@ -130,8 +126,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                     return;
 
             }
-            var time = (double)Environment.TickCount / 1000;
-                string timeformatted = $"{time:F3}";
             _SerialNumber = arg1.SerialNumber;
             _Region = arg1.Country.ToString();
             foreach (var da in _accessPoints)
@@ -562,13 +556,9 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void ScanForAccessPoints()
         {
-            var startime = DateTime.Now;
             // Each module call waits a fixed time, after which it carries on. On a timeout,
             // _LastCommandResult still holds the previous reply.
             _HaLow.ScanAsync().Wait(8000);
-            var endTime = DateTime.Now;
-            var time = (double)Environment.TickCount / 1000;
-            string timeformatted = $"{time:F3}";
 
             CheckLastCommandResult(_LastCommandResult);
 
@@ -577,7 +567,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void UpdateConnectionStatus()
         {
-            var startime = DateTime.Now;
             _HaLow.GetInfoAsync().Wait(2000);
             
             CheckLastCommandResult(_LastCommandResult);
@@ -585,35 +574,22 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void ResetModule()
         {
-            var startime = DateTime.Now;
             _HaLow.ResetAsync().Wait(15000);
-            var time = (double)Environment.TickCount / 1000;
-            string timeformatted = $"{time:F3}";
         }
 
         private void _SetTxPower(uint power)
         {
-            var startime = DateTime.Now;
             _HaLow.SetTxPower((int)power);
-            var time = (double)Environment.TickCount / 1000;
-            string timeformatted = $"{time:F3}";
         }
 
         private void _SetCountry(Country country)
         {
-            var startime = DateTime.Now;
             _HaLow.SetCountryCode(country);
-            var time = (double)Environment.TickCount / 1000;
-            string timeformatted = $"{time:F3}";
         }
 
         private void _ClearChannelsAssessment()
         {
-            var startime = DateTime.Now;
             _HaLow.GetCcaInfoAsync(100,2).Wait(15000);
-            var endTime = DateTime.Now;
-            var time = (double)Environment.TickCount / 1000;
-            string timeformatted = $"{time:F3}";
 
             CheckLastCommandResult(_LastCommandResult);
         }
@@ -627,7 +603,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void _Connect(string ssid, SecurityLevel security, string password)
         {
-            var startime = DateTime.Now;
             SignalConnectionStatusChange(ssid, HaLowStatus.Connecting);
             Task<SXResponse> connectAsyncTask;
             if (security == SecurityLevel.Open)
@@ -636,8 +611,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                 connectAsyncTask = _HaLow.ConnectAsync(ssid, security, password);
             // After 15 s, reading Result blocks until the task completes.
             connectAsyncTask.Wait(15000);
-            var time2 = (double)Environment.TickCount / 1000;
-            string timeformatted2 = $"{time2:F3}";
             if (connectAsyncTask.Result == SXResponse.SXSuccess)
             {
                 _connecting = true;
@@ -684,7 +657,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private SXResponse _Disconnect(string ssid)
         {
-            var startime = DateTime.Now;
             // Synchronous call. Called with an empty SSID, as the constructor does, no access
             // point matches and no event is raised.
             var result = _HaLow.Disconnect();
