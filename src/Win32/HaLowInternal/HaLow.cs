@@ -94,14 +94,14 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             HaLowAvailable = _Disconnect("") != SXResponse.SXNoHaLowAdapterFound;
         }
 
-        private void HaLow_CcaInfoFound(ICollection<CcaInfo> arg1, SXResponse arg2)
+        private void HaLow_CcaInfoFound(ICollection<CcaInfo> ccaInfos, SXResponse response)
         {
-            _LastCommandResult = arg2;
+            _LastCommandResult = response;
             // Any failure clears _lastCCA, so ClearChannelAssessmentResult then returns an empty
             // list.
-            if (arg2 == SXResponse.SXSuccess)
+            if (response == SXResponse.SXSuccess)
             {
-                _lastCCA = arg1;
+                _lastCCA = ccaInfos;
             }
             else
             {
@@ -114,41 +114,41 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         /// Applies one device info report to every known access point, not only the connected one.
         /// Channel, TX power and version are overwritten on all of them.
         /// </summary>
-        private void HaLow_ConnectionInfoReceived(ConnectionInfo arg1, SXResponse arg2)
+        private void HaLow_ConnectionInfoReceived(ConnectionInfo info, SXResponse response)
         {
-            _LastCommandResult = arg2;
+            _LastCommandResult = response;
             // Channel and RSSI are parsed with int.Parse, so non-numeric text throws on this
             // callback. Channels outside 0..499 drop the whole report before any state is stored.
-            if (arg1.Channel != null)
+            if (info.Channel != null)
             {
-                int i = int.Parse(arg1.Channel);
-                if (i < 0 || i >= 500)
+                int channel = int.Parse(info.Channel);
+                if (channel < 0 || channel >= 500)
                     return;
 
             }
-            _SerialNumber = arg1.SerialNumber;
-            _Region = arg1.Country.ToString();
-            foreach (var da in _accessPoints)
+            _SerialNumber = info.SerialNumber;
+            _Region = info.Country.ToString();
+            foreach (var ap in _accessPoints)
             {
-                var oldChannel = da.Channel;
+                var oldChannel = ap.Channel;
 
-                var newSignalQuality = arg1.Rssi != null && arg1.Rssi != "" ? da.ConvertRssiToPercent(int.Parse(arg1.Rssi)) : da.SignalQuality;
-                da.Channel = arg1.Channel != null ? int.Parse(arg1.Channel) : da.Channel;
-                da.TxPower = arg1.TxPower != null ? int.Parse(arg1.TxPower) : da.TxPower;
-                da.Version = arg1.Version;
+                var newSignalQuality = info.Rssi != null && info.Rssi != "" ? ap.ConvertRssiToPercent(int.Parse(info.Rssi)) : ap.SignalQuality;
+                ap.Channel = info.Channel != null ? int.Parse(info.Channel) : ap.Channel;
+                ap.TxPower = info.TxPower != null ? int.Parse(info.TxPower) : ap.TxPower;
+                ap.Version = info.Version;
                 HaLowStatus connectionState;
                 // Connected requires all of these: a channel is present, the channel is positive,
                 // the SSID matches, the mode is client, and the link is up. Any mismatch falls
                 // through to Disconnected.
-                if (arg1.Channel != null
-                    && da.Channel > 0
-                    && da.SSID == arg1.Ssid 
-                    && arg1.Mode == HaLowMode.CLIENT 
-                    && arg1.Connection == Connection.SXCONNECTED)
+                if (info.Channel != null
+                    && ap.Channel > 0
+                    && ap.SSID == info.Ssid 
+                    && info.Mode == HaLowMode.CLIENT 
+                    && info.Connection == Connection.SXCONNECTED)
                 {
                     connectionState = HaLowStatus.Connected;
                 }
-                else if (arg1.Connection == Connection.SXCONNECT_FAILED)
+                else if (info.Connection == Connection.SXCONNECT_FAILED)
                 {
                     connectionState = HaLowStatus.WrongPassword;
                 }
@@ -167,41 +167,41 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
                 // access point is Connecting. Otherwise a changed quality or channel raises
                 // SignalQualityChange.
                 if ((connectionState == HaLowStatus.Connected 
-                    && da.CurrentState != ConnectionState.Connected) ||
-                    (connectionState == HaLowStatus.Disconnected && da.CurrentState != ConnectionState.Disconnected) ||
-                    (connectionState == HaLowStatus.WrongPassword && da.CurrentState == ConnectionState.Connecting))
+                    && ap.CurrentState != ConnectionState.Connected) ||
+                    (connectionState == HaLowStatus.Disconnected && ap.CurrentState != ConnectionState.Disconnected) ||
+                    (connectionState == HaLowStatus.WrongPassword && ap.CurrentState == ConnectionState.Connecting))
                 {
-                    da.SignalQuality = newSignalQuality;
-                    da.OnConnectionStatusChanged(connectionState);
+                    ap.SignalQuality = newSignalQuality;
+                    ap.OnConnectionStatusChanged(connectionState);
                 }
 
                 // trigger event if signalquality is changed
-                else if (da.SignalQuality != newSignalQuality)
+                else if (ap.SignalQuality != newSignalQuality)
                 {
-                    da.SignalQuality = newSignalQuality;
-                    da.OnConnectionStatusChanged(HaLowStatus.SignalQualityChange);
+                    ap.SignalQuality = newSignalQuality;
+                    ap.OnConnectionStatusChanged(HaLowStatus.SignalQualityChange);
                 }
 
                 // trigger event if channel changes
-                else if (da.Channel != oldChannel)
-                    da.OnConnectionStatusChanged(HaLowStatus.SignalQualityChange);
+                else if (ap.Channel != oldChannel)
+                    ap.OnConnectionStatusChanged(HaLowStatus.SignalQualityChange);
             }
             // Releases the SerialNumber and Region getters, which wait up to 1 s for the first
             // report. The event stays set afterwards.
             _connectionInfoAvailable.Set();
         }
 
-        private void HaLow_ConnectionChanged(ConnectionInfo obj)
+        private void HaLow_ConnectionChanged(ConnectionInfo info)
         {
         }
 
-        private void HaLow_ScanCompleted(List<ScanData> arg1, SXResponse arg2)
+        private void HaLow_ScanCompleted(List<ScanData> scanData, SXResponse response)
         {
-            _LastCommandResult = arg2;
-            if (arg2 == SXResponse.SXSuccess)
+            _LastCommandResult = response;
+            if (response == SXResponse.SXSuccess)
             {
                 // On failure the previous scan list is kept, but ScanFinished is still raised.
-                _ScanData = arg1;
+                _ScanData = scanData;
 
             }
             OnConnectionStatusChanged(HaLowStatus.ScanFinished);
@@ -261,33 +261,33 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
             var networks = _accessPoints.ToArray();
 
-            foreach (AccessPoint ssid in networks)
+            foreach (AccessPoint ap in networks)
             {
                 //
                 // No longer found?
                 //
-                if(newNetworkList.All(network => network.SSID != ssid.ConnectionName) && ssid.CurrentState !=ConnectionState.OutOfRange)
+                if(newNetworkList.All(network => network.SSID != ap.ConnectionName) && ap.CurrentState !=ConnectionState.OutOfRange)
                 {
-                    ssid.OnConnectionStatusChanged(HaLowStatus.OutOfRange);
+                    ap.OnConnectionStatusChanged(HaLowStatus.OutOfRange);
                     continue;
                 }
-                var newSSID = newNetworkList.Find(network => network.SSID == ssid.ConnectionName);
-                if (newSSID == null)
+                var scanned = newNetworkList.Find(network => network.SSID == ap.ConnectionName);
+                if (scanned == null)
                     continue;
 
-                ssid.Channel = newSSID.Channel;
-                ssid.SignalQuality = newSSID.SignalQuality;
+                ap.Channel = scanned.Channel;
+                ap.SignalQuality = scanned.SignalQuality;
                 // The temporary duplicate has its counter stopped before it is dropped.
-                newSSID.Cleanup();//don't actually connect
-                newNetworkList.Remove(newSSID);
+                scanned.Cleanup();//don't actually connect
+                newNetworkList.Remove(scanned);
                 
             }
 
             var added = new List<AccessPoint>();
-            foreach (var ssid in newNetworkList)
+            foreach (var ap in newNetworkList)
             {
-                added.Add(ssid);
-                _accessPoints.Add(ssid);
+                added.Add(ap);
+                _accessPoints.Add(ap);
             }
             return added;
         }
