@@ -19,9 +19,9 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         readonly HaLowModule _HaLow;
         static HaLow _HaLowModel;
-        System.Collections.Generic.ICollection<Brimeto.HaLowSupport.Types.CcaInfo> _lastCCA;
-        System.Collections.Generic.List<Brimeto.HaLowSupport.Types.ScanData> _ScanData;
-        Brimeto.HaLowSupport.Types.SXResponse _LastCommandResult;
+        ICollection<CcaInfo> _lastCCA;
+        List<ScanData> _ScanData;
+        SXResponse _LastCommandResult;
         string _SerialNumber;
         string _Region;
         #endregion
@@ -47,11 +47,11 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         List<AccessPoint> _accessPoints = new List<AccessPoint>();
 
 
-        public class HaLowStatusEventArgs : System.EventArgs
+        public class HaLowStatusEventArgs : EventArgs
         {
-            public HaLow.HaLowStatus NewStatus { get; }
+            public HaLowStatus NewStatus { get; }
 
-            internal HaLowStatusEventArgs(HaLow.HaLowStatus status)
+            internal HaLowStatusEventArgs(HaLowStatus status)
             {
                 NewStatus = status;
             }
@@ -297,7 +297,7 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         /// <summary>
         /// Event type of pre/post changes in connection status.
         /// </summary>
-        public event System.EventHandler<HaLowStatusEventArgs> ConnectionStatusChanged;
+        public event EventHandler<HaLowStatusEventArgs> ConnectionStatusChanged;
 
         void OnConnectionStatusChanged(HaLowStatus newStatus)
         {
@@ -310,21 +310,21 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
 
         private void SimulateScan()
         {
-            _ScanData = new System.Collections.Generic.List<Brimeto.HaLowSupport.Types.ScanData>();
+            _ScanData = new List<ScanData>();
             var randomNumber = new Random();
-            var newSSId = new Brimeto.HaLowSupport.Types.ScanData();
+            var newSSId = new ScanData();
             newSSId.Channel = 46;
             newSSId.Mac = "01:23:45:67";
             newSSId.RSSI = randomNumber.Next(-100, 0);
             newSSId.Security = SecurityLevel.Open;
             newSSId.SSID = "BRIMETO-SX12-307123456";
-            var newSSId1 = new Brimeto.HaLowSupport.Types.ScanData();
+            var newSSId1 = new ScanData();
             newSSId1.Channel = 47;
             newSSId1.Mac = "76:54:32:10";
             newSSId1.RSSI = randomNumber.Next(-100, 0);
             newSSId1.Security = SecurityLevel.Wpa;
             newSSId1.SSID = "Not a useful device";
-            var newSSId2 = new Brimeto.HaLowSupport.Types.ScanData();
+            var newSSId2 = new ScanData();
             newSSId2.Channel = 48;
             newSSId2.Mac = "ba:da:55:ff";
             newSSId2.RSSI = randomNumber.Next(-100, 0);
@@ -333,7 +333,7 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             _ScanData.Add(newSSId);
             _ScanData.Add(newSSId1);
             _ScanData.Add(newSSId2);
-            _LastCommandResult = Brimeto.HaLowSupport.Types.SXResponse.SXSuccess;
+            _LastCommandResult = SXResponse.SXSuccess;
             OnConnectionStatusChanged(HaLowStatus.ScanFinished);
         }
 
