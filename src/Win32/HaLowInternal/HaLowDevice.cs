@@ -22,10 +22,6 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
         {
             _ap = ap;
             _connectionStatusUpdateRate = UpdateRate.Manual;
-            // Reading the property is the whole point here. It queries the access point before the
-            // first status snapshot is taken.
-            if (!ap.IsConnected)
-                _ = ap.IsConnectedOrLinkedDown;
             _conStatusTimer.Elapsed += ConStatusTimerOnElapsed;
             UpdateConnectionStatus(_ap.CurrentState);
             // Subscribes after the first status update, so the initial state comes from
