@@ -35,8 +35,8 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             // interpret NotificationCode as an ACM code.
             if (notifyData.notificationSource != Wlan.WlanNotificationSource.ACM)
                 return;
-            var ef = (Wlan.WlanNotificationCodeAcm)notifyData.NotificationCode;
-            switch (ef)
+            var code = (Wlan.WlanNotificationCodeAcm)notifyData.NotificationCode;
+            switch (code)
             {
                 case Wlan.WlanNotificationCodeAcm.ConnectionStart:
                     OnConnectionStatusChanged(WifiStatus.Connecting);
@@ -46,7 +46,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                     break;
                 case Wlan.WlanNotificationCodeAcm.Disconnected:
                 case Wlan.WlanNotificationCodeAcm.ConnectionComplete:
-                    OnConnectionStatusChanged(ef == Wlan.WlanNotificationCodeAcm.ConnectionComplete ? WifiStatus.Connected : WifiStatus.Disconnected);
+                    OnConnectionStatusChanged(code == Wlan.WlanNotificationCodeAcm.ConnectionComplete ? WifiStatus.Connected : WifiStatus.Disconnected);
                     break;
             }
         }
@@ -55,14 +55,14 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
         {
             if (notifyData.notificationSource != Wlan.WlanNotificationSource.ACM)
                 return;
-            var ef = (Wlan.WlanNotificationCodeAcm)notifyData.NotificationCode;
-            switch (ef)
+            var code = (Wlan.WlanNotificationCodeAcm)notifyData.NotificationCode;
+            switch (code)
             {
                 // BackgroundScanEnabled is reported as Scanning and ScanComplete as ScanFinished.
                 // All other ACM codes are ignored here.
                 case Wlan.WlanNotificationCodeAcm.ScanComplete:
                 case Wlan.WlanNotificationCodeAcm.BackgroundScanEnabled:
-                    if (ef == Wlan.WlanNotificationCodeAcm.BackgroundScanEnabled)
+                    if (code == Wlan.WlanNotificationCodeAcm.BackgroundScanEnabled)
                         OnConnectionStatusChanged(WifiStatus.Scanning);
                     else
                         OnConnectionStatusChanged(WifiStatus.ScanFinished);
@@ -156,14 +156,13 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
         {
             var wlanAvailableNetworks = wlanIface.GetAvailableNetworkList(0);
             var networks = new List<Wlan.WlanAvailableNetwork>();
-            foreach (Wlan.WlanAvailableNetwork ap in wlanAvailableNetworks)
+            foreach (Wlan.WlanAvailableNetwork network in wlanAvailableNetworks)
             {
-                var network = ap;
-                string name = Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength);
+                string name = GetStringForSSID(network.dot11Ssid);
                 // Networks with an empty SSID are skipped. Only the first entry for each SSID is
                 // kept, so one SSID reported under several profiles appears once.
-                bool wait = !string.IsNullOrEmpty(name);
-                if (!networks.Any(n => GetStringForSSID(n.dot11Ssid).Equals(name)) && wait)
+                bool hasName = !string.IsNullOrEmpty(name);
+                if (!networks.Any(n => GetStringForSSID(n.dot11Ssid).Equals(name)) && hasName)
                 {
                     networks.Add(network);
                 }
@@ -213,12 +212,12 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                 {
                     // An access point whose name is absent from the current network list is marked
                     // OutOfRange and left in the list.
-                    if (networks.All(network => Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) != accessPoint.ConnectionName))
+                    if (networks.All(network => GetStringForSSID(network.dot11Ssid) != accessPoint.ConnectionName))
                     {
                         accessPoint.WifiState = WifiStatus.OutOfRange;
                         continue;
                     }
-                    var match = networks.Find(network => Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength) == accessPoint.ConnectionName);
+                    var match = networks.Find(network => GetStringForSSID(network.dot11Ssid) == accessPoint.ConnectionName);
                     // Matched networks are removed so that only previously unknown SSIDs remain
                     // for the loop below.
                     networks.Remove(match);
