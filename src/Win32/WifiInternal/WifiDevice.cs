@@ -73,7 +73,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                 // since a disconnect would reset the connection status update rate
                 ConnectionStatusUpdateRate = ConnectionStatusUpdateRate;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // If any access point detail cannot be read, the status falls back to Idle without
                 // details, and the update rate is reapplied as on the normal path.
@@ -88,7 +88,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
             {
                 ConnectionStatus = new WifiConnectionStatus(_ap.CurrentState, _ap.ConnectedIP, _ap.Interface.Channel, _ap.Network.wlanSignalQuality, _ap.BitsPerSecond);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ConnectionStatus = new WifiConnectionStatus(ConnectionState.Idle);
             }
@@ -232,7 +232,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
                         break;
                 }
             }
-            catch (Exception e2)
+            catch (Exception)
             {
                 // Any failure while handling a notification resets the status to Idle.
                 UpdateConnectionStatus(ConnectionState.Idle);
