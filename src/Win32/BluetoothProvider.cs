@@ -96,13 +96,12 @@ namespace Brimeto.Zenlelix.IO.Win32
             // stripping those two characters leaves the bare address used as the dictionary key.
             var getAllBtRegex = new Regex("&\\w{12}_");
             var results = searcher.Get();
-            foreach (var result in results)
+            foreach (var serialPort in results)
             {
-                var o = (ManagementObject) result;
-                var devId = o.GetPropertyValue("PNPDeviceID").ToString();
-                var matches = getAllBtRegex.Match(devId);
-                var addr = matches.Value.Replace("&", string.Empty).Replace("_", string.Empty);
-                var port = o.GetPropertyValue("DeviceID").ToString();
+                var devId = serialPort.GetPropertyValue("PNPDeviceID").ToString();
+                var match = getAllBtRegex.Match(devId);
+                var addr = match.Value.Replace("&", string.Empty).Replace("_", string.Empty);
+                var port = serialPort.GetPropertyValue("DeviceID").ToString();
                 if (btPorts.ContainsKey(addr))
                 {
                     btPorts[addr] += ";" + port;
@@ -151,9 +150,7 @@ namespace Brimeto.Zenlelix.IO.Win32
             }
             else
             {
-                var devices = new List<IBluetoothDevice>();
-                devices.AddRange(BluetoothDevicesApi.GetBluetoothDevices());
-                foreach (var device in devices)
+                foreach (var device in BluetoothDevicesApi.GetBluetoothDevices())
                 {
                     OnDiscoverDevice(device);
                 }
