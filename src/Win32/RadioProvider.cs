@@ -58,8 +58,8 @@ namespace Brimeto.Zenlelix.IO.Win32
                 }
 
                 // For Yuma1 there is an beter way to identify the correct port
-                const string regPathFtdiBus1 = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS";
-                var ftdiBus = local.OpenSubKey(regPathFtdiBus1);
+                const string regPathFtdiBus = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS";
+                var ftdiBus = local.OpenSubKey(regPathFtdiBus);
                 var ftdiBusSubKeys = ftdiBus?.GetSubKeyNames();
                 if (ftdiBusSubKeys != null)
                 {
