@@ -44,7 +44,7 @@ namespace Brimeto.Zenlelix.IO.Win32.HaLowInternal
             // must use ?. on the result.
             get
             {
-                var interfaces = (NetworkInterface.GetAllNetworkInterfaces());
+                var interfaces = NetworkInterface.GetAllNetworkInterfaces();
                 foreach (NetworkInterface n in interfaces)
                 {
                     if (n.Description.Contains("USB Ethernet/RNDIS Gadget Brimeto"))
