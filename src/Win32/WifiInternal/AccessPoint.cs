@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Text;
 using System.Threading;
 
 namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
@@ -30,7 +29,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
 
         public Wlan.WlanAvailableNetwork Network { get; }
 
-        public string ConnectionName => Encoding.UTF8.GetString(Network.dot11Ssid.SSID, 0, (int)Network.dot11Ssid.SSIDLength);
+        public string ConnectionName => WiFi.GetStringForSSID(Network.dot11Ssid);
 
         public event EventHandler<WiFi.WifiStatusEventArgs> ConnectionStatusChanged;
 

@@ -10,7 +10,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
         {
             // The SSID bytes are decoded as UTF-8 up to SSIDLength only, so unused bytes in the
             // fixed SSID buffer never reach the profile name.
-            return GenerateProfile(Encoding.UTF8.GetString(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength), password,
+            return GenerateProfile(WiFi.GetStringForSSID(network.dot11Ssid), password,
                 network.dot11DefaultCipherAlgorithm, network.dot11DefaultAuthAlgorithm, (network.dot11BssType == Wlan.Dot11BssType.Independent));
         }
 

@@ -188,7 +188,7 @@ namespace Brimeto.Zenlelix.IO.Win32.WifiInternal
         }
 
         // Retrieves a string representation for the given SSID.
-        private static string GetStringForSSID(Wlan.Dot11Ssid ssid)
+        internal static string GetStringForSSID(Wlan.Dot11Ssid ssid)
         {
             return Encoding.UTF8.GetString(ssid.SSID, 0, (int)ssid.SSIDLength);
         }
